@@ -69,9 +69,10 @@ namespace MubPack
 			for( int i=0;i<mubfiles.Count;i++)
             {
 				// Greedy first-fit in list order: a file that would push the bank past 0x8000
-				// bytes starts a new bank. Files are never reordered, so banks may be underfilled.
+				// bytes, counting the zero byte that pads an odd length, starts a new bank. Files
+				// are never reordered, so banks may be underfilled.
 				// Every file is at most 0x8000, so each bank always holds at least one.
-				if( (sum+mubfile_size[i]) > 0x8000)
+				if( (sum+(mubfile_size[i]+1)/2*2) > 0x8000)
                 {
 					packs_id.Add(new List<int>());
 
@@ -79,7 +80,7 @@ namespace MubPack
 					sum = 0;
 				}
 				packs_id[packindex].Add(i);
-				sum += mubfile_size[i];
+				sum += (mubfile_size[i]+1)/2*2;
             }
 
 
@@ -149,10 +150,9 @@ namespace MubPack
 
 		public static void OutMubTo68kAsm(StreamWriter fs, byte[] buf, int buflen, string filestr)
 		{
-			// The symbol is the path up to its first dot, so names must contain a dot and no
-			// directory part with a dot, or Substring throws or yields a different label. Two
+			// The symbol is the file name, without its directory part, up to its first dot. Two
 			// files sharing that prefix produce duplicate symbols.
-			string lsym = filestr.Substring(0, filestr.IndexOf("."));
+			string lsym = Path.GetFileName(filestr).Split('.')[0];
 
 			fs.Write("\t.global MUB_{0}\n", lsym.ToString());
 			fs.Write("MUB_{0}:\n", lsym.ToString());
@@ -227,7 +227,7 @@ namespace MubPack
 			fh.Write("enum{\n");
 			for (int i = 0; i < mubfiles.Count; i++)
 			{
-				string lsym = mubfiles[i].Substring(0, mubfiles[i].IndexOf("."));
+				string lsym = Path.GetFileName(mubfiles[i]).Split('.')[0];
 				// Only the enum ID is upper-cased; the asm labels and name strings keep the
 				// original case.
 				lsym = lsym.ToUpper();
@@ -263,7 +263,7 @@ namespace MubPack
 				FileStream fi = new FileStream(mubfiles[i], FileMode.Open, FileAccess.Read);
 				int buffsize = (int)fi.Length;
 
-				string lsym = mubfiles[i].Substring(0, mubfiles[i].IndexOf("."));
+				string lsym = Path.GetFileName(mubfiles[i]).Split('.')[0];
 
 				fc.Write("extern const u8 MUB_{0}[0x{1:x4}];\n", lsym.ToString(), buffsize);
 				fi.Dispose();
@@ -278,7 +278,7 @@ namespace MubPack
 			{
 				for (int i = 0; i < packs_id[j].Count; i++)
 				{
-					string lsym = mubfiles[packs_id[j][i]].Substring(0, mubfiles[packs_id[j][i]].IndexOf("."));
+					string lsym = Path.GetFileName(mubfiles[packs_id[j][i]]).Split('.')[0];
 
 					fc.Write("\tMUB_{0},\n", lsym);
 				}
@@ -290,7 +290,7 @@ namespace MubPack
 			{
 				for (int i = 0; i < packs_id[j].Count; i++)
 				{
-					string lsym = mubfiles[packs_id[j][i]].Substring(0, mubfiles[packs_id[j][i]].IndexOf("."));
+					string lsym = Path.GetFileName(mubfiles[packs_id[j][i]]).Split('.')[0];
 
 					fc.Write("\t\"{0}\",\n", lsym);
 				}

@@ -56,21 +56,23 @@ namespace MubPack.Tests
 		[Fact]
 		public void PacksListIntoBanksAndWritesAsmHeaderAndTable()
 		{
-			File.WriteAllBytes(Path.Combine(dir, "first.mub"), new byte[0x21]);
-			File.WriteAllBytes(Path.Combine(dir, "second.mub"), new byte[0x7FDF]);
+			// 7 + 0x7FF9 bytes fit raw, but padded to whole words they pass 0x8000; padded,
+			// 0x7FFA + 6 fill bank 1 exactly. A dot directory and a name with no dot get labels.
+			File.WriteAllBytes(Path.Combine(dir, "first.mub"), new byte[7]);
+			File.WriteAllBytes(Path.Combine(dir, "second"), new byte[0x7FF9]);
 			File.WriteAllBytes(Path.Combine(dir, "third.mub"), new byte[] { 1, 2, 3, 4, 5 });
-			WriteList("first.mub", "second.mub", "third.mub");
+			WriteList("./first.mub", "second", "third.mub");
 
 			string output = Run("list.txt");
 
-			Assert.Contains("Pack 0 : 0:33  1:32735 \n", output);
-			Assert.Contains("Pack 1 : 2:5 \n", output);
+			Assert.Contains("Pack 0 : 0:7 \n", output);
+			Assert.Contains("Pack 1 : 1:32761  2:5 \n", output);
 
 			string bank0 = File.ReadAllText(Path.Combine(dir, "mucom88mdz_mub00.s"));
 			string bank1 = File.ReadAllText(Path.Combine(dir, "mucom88mdz_mub01.s"));
 			Assert.Contains("\t.global MUB_first\nMUB_first:\n", bank0);
-			Assert.Contains("\t.global MUB_second\nMUB_second:\n", bank0);
-			Assert.DoesNotContain("MUB_third", bank0);
+			Assert.DoesNotContain("MUB_second", bank0);
+			Assert.Contains("\t.global MUB_second\nMUB_second:\n", bank1);
 			Assert.Contains("\t.global MUB_third\nMUB_third:\n\tdc.w\t0x0102,0x0304,0x0500\n", bank1);
 			Assert.False(File.Exists(Path.Combine(dir, "mucom88mdz_mub02.s")));
 
@@ -78,7 +80,7 @@ namespace MubPack.Tests
 			Assert.Contains("enum{\n\tMUB_ID_FIRST,\n\tMUB_ID_SECOND,\n\tMUB_ID_THIRD,\n\tMUB_NUM\n};\n", header);
 
 			string table = File.ReadAllText(Path.Combine(dir, "mucom88mdz_mub.c"));
-			Assert.Contains("extern const u8 MUB_first[0x0021];\nextern const u8 MUB_second[0x7fdf];\nextern const u8 MUB_third[0x0005];\n", table);
+			Assert.Contains("extern const u8 MUB_first[0x0007];\nextern const u8 MUB_second[0x7ff9];\nextern const u8 MUB_third[0x0005];\n", table);
 			Assert.Contains("Mucom88mdz_mub_tbl[MUB_NUM] = {\n\tMUB_first,\n\tMUB_second,\n\tMUB_third,\n};\n", table);
 			Assert.Contains("Mucom88mdz_mub_name_tbl[MUB_NUM] = {\n\t\"first\",\n\t\"second\",\n\t\"third\",\n};\n", table);
 		}
