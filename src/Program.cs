@@ -154,8 +154,8 @@ namespace MubPack
 			// files sharing that prefix produce duplicate symbols.
 			string lsym = Path.GetFileName(filestr).Split('.')[0];
 
-			fs.Write("\t.global MUB_{0}\n", lsym.ToString());
-			fs.Write("MUB_{0}:\n", lsym.ToString());
+			fs.Write("\t.global MUB_{0}\n", lsym);
+			fs.Write("MUB_{0}:\n", lsym);
 
 			int p = 0;
 			int linenum = 16;
@@ -232,7 +232,7 @@ namespace MubPack
 				// original case.
 				lsym = lsym.ToUpper();
 
-				fh.Write("\tMUB_ID_{0},\n", lsym.ToString());
+				fh.Write("\tMUB_ID_{0},\n", lsym);
 			}
 			fh.Write("\tMUB_NUM\n");
 			fh.Write("};\n");
@@ -265,7 +265,7 @@ namespace MubPack
 
 				string lsym = Path.GetFileName(mubfiles[i]).Split('.')[0];
 
-				fc.Write("extern const u8 MUB_{0}[0x{1:x4}];\n", lsym.ToString(), buffsize);
+				fc.Write("extern const u8 MUB_{0}[0x{1:x4}];\n", lsym, buffsize);
 				fi.Dispose();
 			}
 			fc.Write("\n");
@@ -307,7 +307,7 @@ namespace MubPack
 		static void ParseListFile(string[] args)
         {
 
-			string filename_list = args[0].ToString();
+			string filename_list = args[0];
 
 			if (File.Exists(filename_list))
 			{
